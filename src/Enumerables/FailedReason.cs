@@ -1,0 +1,10 @@
+namespace BatchUninstaller.Business.Enumerables
+{
+    /// <summary>
+    /// Only None exists, so a FailedAttempt gives no cause of failure.
+    /// </summary>
+    public enum FailedReason
+    {
+        None
+    }
+}
