@@ -235,14 +235,15 @@ namespace BatchUninstaller.Business
                                 throw new Exception("Unsupported uninstall user interaction mode");
                             }
                             _InstallerProcess.Start();
-                            // Busy-waits on HasExited so a cancel can kill the running installer;
-                            // after Kill the exit code is nonzero and the item is reported as
-                            // failed.
+                            // Busy-waits on HasExited so a cancel can kill the running installer
+                            // once and wait for it to exit; after Kill the exit code is nonzero
+                            // and the item is reported as failed.
                             while (!_InstallerProcess.HasExited)
                             {
                                 if (_Canceled)
                                 {
                                     _InstallerProcess.Kill();
+                                    _InstallerProcess.WaitForExit();
                                 }
                             }
                             if (_InstallerProcess.ExitCode == 0)
@@ -274,6 +275,7 @@ namespace BatchUninstaller.Business
                 }
             }
             
+            _UninstallProcessBussy = false;
             return _FailedAttempts;
         }
 
