@@ -1,6 +1,5 @@
 //  Stand-in for Windows Installer's msiexec.exe, which cannot run here: "msiexec /uninstall {GUID} [/quiet] /norestart"
 //  deletes that product's entry from the uninstall registry key and exits 0; a product code with no entry exits 1605.
-using System;
 using Microsoft.Win32;
 
 namespace BatchUninstaller.Stubs
