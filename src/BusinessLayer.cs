@@ -7,6 +7,7 @@ using BatchUninstaller.Business.EventArguments;
 using BatchUninstaller.Business.Enumerables;
 using System.IO;
 using System.Drawing;
+using System.Globalization;
 
 namespace BatchUninstaller.Business
 {
@@ -25,7 +26,7 @@ namespace BatchUninstaller.Business
         /// Set by Cancel from another thread and polled by the uninstall loop; it is reset only at
         /// the start of each Uninstall call.
         /// </summary>
-        private bool _Canceled;
+        private volatile bool _Canceled;
 
         private bool _CheckVersionSucceed;
 
@@ -117,14 +118,15 @@ namespace BatchUninstaller.Business
                 String _ProductCode = _SubKeyName;
                 // A braced GUID is 38 characters, for example
                 // "{xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx}"; any suffix after it is cut off before
-                // parsing.
+                // parsing, but such a name is an update's or another installer's entry, not the
+                // product's own.
                 if (_ProductCode.Length > 38)
                 {
                     _ProductCode = _ProductCode.Substring(0, 38);
                 }
-                // Only a subkey name that parses as a GUID can be passed to msiexec as a product
+                // Only a subkey name that is a GUID alone can be passed to msiexec as a product
                 // code; all others are marked Wizard.
-                if (Guid.TryParse(_ProductCode, out _IdentifyingNumber))
+                if (Guid.TryParse(_ProductCode, out _IdentifyingNumber) && _ProductCode == _SubKeyName)
                 {
                     _UninstallMode = UninstallMode.ProductID;
                 }
@@ -156,22 +158,15 @@ namespace BatchUninstaller.Business
                 String _Publisher = (String)_RegistrySubKey.GetValue("Publisher");
                 DateTime _InstallDate;
                 String _InstallDateAsString = (String)_RegistrySubKey.GetValue("InstallDate");
-                // InstallDate is read as yyyyMMdd, so "20120315" becomes 15 March 2012; a shorter
-                // or non-numeric value throws here and aborts the whole listing.
-                if (_InstallDateAsString != null)
+                // InstallDate is read as yyyyMMdd, so "20120315" becomes 15 March 2012.
+                if (_InstallDateAsString == null || !DateTime.TryParseExact(_InstallDateAsString, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _InstallDate))
                 {
-                    int _Year = Convert.ToInt32(_InstallDateAsString.Substring(0, 4));
-                    int _Month = Convert.ToInt32(_InstallDateAsString.Substring(4, 2));
-                    int _Day = Convert.ToInt32(_InstallDateAsString.Substring(6, 2));
-                    _InstallDate = new DateTime(_Year, _Month, _Day);
-                }
-                else
-                {
-                    //  retain _InstallDate as DateTime.MinValue if _InstallDateAsString is null.
+                    //  retain _InstallDate as DateTime.MinValue if _InstallDateAsString is null or not a yyyyMMdd date.
                     _InstallDate = DateTime.MinValue;
                 }
                 String _InstallLocation = (String)_RegistrySubKey.GetValue("InstallLocation");
                 String _UninstallString = (String)_RegistrySubKey.GetValue("UninstallString");
+                _RegistrySubKey.Close();
                 // Entries without a DisplayName or without a product code are left out, so every
                 // returned item has UninstallMode.ProductID.
                 if (_DisplayName != null && _UninstallMode == UninstallMode.ProductID)
@@ -180,13 +175,15 @@ namespace BatchUninstaller.Business
                     _List.Add(_InstalledProgramInfo);
                 }
             }
+            _RegistryKey.Close();
 
             return _List;
         }
 
         /// <summary>
         /// Runs on the caller's thread and blocks until every item finishes or Cancel is seen; it
-        /// returns one FailedAttempt per nonzero msiexec exit code.
+        /// returns one FailedAttempt per msiexec exit code other than 0 and 3010 (removed, restart
+        /// required).
         /// </summary>
         public List<FailedAttempt> Uninstall(List<InstalledProgramInfo> aInstalledProgramInfoList)
         {
@@ -196,86 +193,91 @@ namespace BatchUninstaller.Business
             int _FailedItems = 0;
 
             _UninstallProcessBussy = true;
-            _Canceled = false;
-
-            this._WorklistNumItems = aInstalledProgramInfoList.Count();
-            this._WorklistCurrentItem = 0;
-            this._FailedAttempts = _FailedItems;
-
-            foreach (InstalledProgramInfo _InstalledProgramInfo in aInstalledProgramInfoList)
+            try
             {
-                if (!_Canceled)
+                _Canceled = false;
+
+                this._WorklistNumItems = aInstalledProgramInfoList.Count();
+                this._WorklistCurrentItem = 0;
+                this._FailedAttempts = _FailedItems;
+
+                foreach (InstalledProgramInfo _InstalledProgramInfo in aInstalledProgramInfoList)
                 {
-                    _NumItemsProcessed++;
-
-                    _WorklistCurrentItem++;
-
-                    // Raised with no null check, so at least one handler must be attached to
-                    // OnUninstallProcessStateUpdate before calling Uninstall.
-                    _OnUninstallProcessStateUpdate(this, new UninstallProcessStateUpdateEventArgument(_InstalledProgramInfo.DisplayName, false, _Canceled, _WorklistNumItems, _WorklistCurrentItem, this._FailedAttempts, UninstallProgress.Start));
-                    if (_InstalledProgramInfo.UninstallMode == UninstallMode.ProductID)
+                    if (!_Canceled)
                     {
-                        using (Process _InstallerProcess = new Process())
+                        _NumItemsProcessed++;
+
+                        _WorklistCurrentItem++;
+
+                        // Raised with no null check, so at least one handler must be attached to
+                        // OnUninstallProcessStateUpdate before calling Uninstall.
+                        _OnUninstallProcessStateUpdate(this, new UninstallProcessStateUpdateEventArgument(_InstalledProgramInfo.DisplayName, false, _Canceled, _WorklistNumItems, _WorklistCurrentItem, this._FailedAttempts, UninstallProgress.Start));
+                        if (_InstalledProgramInfo.UninstallMode == UninstallMode.ProductID)
                         {
-                            if (_InstalledProgramInfo.UninstallUserInteractionMode == UninstallUserInteractionMode.Silent)
+                            using (Process _InstallerProcess = new Process())
                             {
-                                _InstallerProcess.StartInfo.FileName = "msiexec.exe";
-                                // The "B" format gives the braced GUID form; /quiet hides all
-                                // dialogs and /norestart stops the installer from rebooting the
-                                // machine mid-batch.
-                                _InstallerProcess.StartInfo.Arguments = "/uninstall " + _InstalledProgramInfo.IdentifyingNumber.ToString("B") + " /quiet /norestart";
-                            }
-                            else if (_InstalledProgramInfo.UninstallUserInteractionMode == UninstallUserInteractionMode.Wizard)
-                            {
-                                _InstallerProcess.StartInfo.FileName = "msiexec.exe";
-                                _InstallerProcess.StartInfo.Arguments = "/uninstall " + _InstalledProgramInfo.IdentifyingNumber.ToString("B") + " /norestart";
-                            }
-                            else
-                            {
-                                throw new Exception("Unsupported uninstall user interaction mode");
-                            }
-                            _InstallerProcess.Start();
-                            // Busy-waits on HasExited so a cancel can kill the running installer
-                            // once and wait for it to exit; after Kill the exit code is nonzero
-                            // and the item is reported as failed.
-                            while (!_InstallerProcess.HasExited)
-                            {
-                                if (_Canceled)
+                                if (_InstalledProgramInfo.UninstallUserInteractionMode == UninstallUserInteractionMode.Silent)
                                 {
-                                    _InstallerProcess.Kill();
-                                    _InstallerProcess.WaitForExit();
+                                    _InstallerProcess.StartInfo.FileName = "msiexec.exe";
+                                    // The "B" format gives the braced GUID form; /quiet hides all
+                                    // dialogs and /norestart stops the installer from rebooting the
+                                    // machine mid-batch.
+                                    _InstallerProcess.StartInfo.Arguments = "/uninstall " + _InstalledProgramInfo.IdentifyingNumber.ToString("B") + " /quiet /norestart";
+                                }
+                                else if (_InstalledProgramInfo.UninstallUserInteractionMode == UninstallUserInteractionMode.Wizard)
+                                {
+                                    _InstallerProcess.StartInfo.FileName = "msiexec.exe";
+                                    _InstallerProcess.StartInfo.Arguments = "/uninstall " + _InstalledProgramInfo.IdentifyingNumber.ToString("B") + " /norestart";
+                                }
+                                else
+                                {
+                                    throw new Exception("Unsupported uninstall user interaction mode");
+                                }
+                                _InstallerProcess.Start();
+                                // Busy-waits on HasExited so a cancel can kill the running installer
+                                // once and wait for it to exit; after Kill the exit code is nonzero
+                                // and the item is reported as failed.
+                                while (!_InstallerProcess.HasExited)
+                                {
+                                    if (_Canceled)
+                                    {
+                                        _InstallerProcess.Kill();
+                                        _InstallerProcess.WaitForExit();
+                                    }
+                                }
+                                if (_InstallerProcess.ExitCode == 0 || _InstallerProcess.ExitCode == 3010)
+                                {
+                                    // This event takes its counts from the local counters and the list
+                                    // count, which match the fields set above as long as the list is
+                                    // not changed during the run.
+                                    _OnUninstallProcessStateUpdate(this, new UninstallProcessStateUpdateEventArgument(_InstalledProgramInfo.DisplayName, true, _Canceled, aInstalledProgramInfoList.Count, _NumItemsProcessed, _FailedItems, UninstallProgress.Completed));
+                                }
+                                else
+                                {
+                                    _FailedAttempts.Add(new FailedAttempt(_InstalledProgramInfo.DisplayName, FailedReason.None, null));
+                                    _FailedItems++;
+                                    this._FailedAttempts++;
+                                    _OnUninstallProcessStateUpdate(this, new UninstallProcessStateUpdateEventArgument(_InstalledProgramInfo.DisplayName, false, _Canceled, _WorklistNumItems, _WorklistCurrentItem, this._FailedAttempts, UninstallProgress.Failed));
                                 }
                             }
-                            if (_InstallerProcess.ExitCode == 0)
-                            {
-                                // This event takes its counts from the local counters and the list
-                                // count, which match the fields set above as long as the list is
-                                // not changed during the run.
-                                _OnUninstallProcessStateUpdate(this, new UninstallProcessStateUpdateEventArgument(_InstalledProgramInfo.DisplayName, true, _Canceled, aInstalledProgramInfoList.Count, _NumItemsProcessed, _FailedItems, UninstallProgress.Completed));
-                            }
-                            else
-                            {
-                                _FailedAttempts.Add(new FailedAttempt(_InstalledProgramInfo.DisplayName, FailedReason.None, null));
-                                _FailedItems++;
-                                this._FailedAttempts++;
-                                _OnUninstallProcessStateUpdate(this, new UninstallProcessStateUpdateEventArgument(_InstalledProgramInfo.DisplayName, false, _Canceled, _WorklistNumItems, _WorklistCurrentItem, this._FailedAttempts, UninstallProgress.Failed));
-                            }
                         }
-                    }
-                    else if (_InstalledProgramInfo.UninstallMode != UninstallMode.Wizard)
-                    {
-                        throw new Exception("Unsupported uninstall mode");
-                    }
+                        else if (_InstalledProgramInfo.UninstallMode != UninstallMode.Wizard)
+                        {
+                            throw new Exception("Unsupported uninstall mode");
+                        }
 
-                    // Stops after the current item so the remaining items are never started.
-                    if (_Canceled)
-                    {
-                        break;
+                        // Stops after the current item so the remaining items are never started.
+                        if (_Canceled)
+                        {
+                            break;
+                        }
                     }
                 }
             }
-            
-            _UninstallProcessBussy = false;
+            finally
+            {
+                _UninstallProcessBussy = false;
+            }
             return _FailedAttempts;
         }
 

@@ -67,13 +67,14 @@ namespace BatchUninstaller.Business.Tests
             }
             WriteEntries(
                 new[] { "{11111111-1111-1111-1111-111111111111}", "DisplayName", "Full", "DisplayVersion", "1.2", "Publisher", "Maker", "InstallDate", "20120315", "DisplayIcon", _IconPath, "InstallLocation", @"C:\Full", "UninstallString", "MsiExec.exe /X{11111111-1111-1111-1111-111111111111}" },
-                new[] { "{22222222-2222-2222-2222-222222222222}.KB1", "DisplayName", "Suffixed", "DisplayIcon", Path.Combine(_Folder, "missing.ico") },
+                new[] { "{22222222-2222-2222-2222-222222222222}", "DisplayName", "Plain", "InstallDate", "2012", "DisplayIcon", Path.Combine(_Folder, "missing.ico") },
+                new[] { "{22222222-2222-2222-2222-222222222222}.KB1", "DisplayName", "Update" },
                 new[] { "NotAProductCode", "DisplayName", "Wizard" },
                 new[] { "{33333333-3333-3333-3333-333333333333}", "DisplayVersion", "1.0" });
 
             List<InstalledProgramInfo> _List = NewBusinessLayer().GetInstalledProgramInfoList().OrderBy(aItem => aItem.DisplayName).ToList();
 
-            Assert.Equal(new[] { "Full", "Suffixed" }, _List.Select(aItem => aItem.DisplayName));
+            Assert.Equal(new[] { "Full", "Plain" }, _List.Select(aItem => aItem.DisplayName));
             InstalledProgramInfo _Full = _List[0];
             Assert.Equal(UninstallMode.ProductID, _Full.UninstallMode);
             Assert.Equal(UninstallUserInteractionMode.Silent, _Full.UninstallUserInteractionMode);
@@ -81,10 +82,8 @@ namespace BatchUninstaller.Business.Tests
             Assert.Equal(new[] { "1.2", "Maker", @"C:\Full", "MsiExec.exe /X{11111111-1111-1111-1111-111111111111}" }, new[] { _Full.DisplayVersion, _Full.Publisher, _Full.InstallLocation, _Full.UninstallString });
             Assert.Equal(new DateTime(2012, 3, 15), _Full.InstallDate);
             Assert.Equal(new Size(3, 2), _Full.DisplayIcon.Size);
-            InstalledProgramInfo _Suffixed = _List[1];
-            Assert.Equal(new Guid("22222222-2222-2222-2222-222222222222"), _Suffixed.IdentifyingNumber);
-            Assert.Equal(DateTime.MinValue, _Suffixed.InstallDate);
-            Assert.Null(_Suffixed.DisplayIcon);
+            Assert.Equal(DateTime.MinValue, _List[1].InstallDate);
+            Assert.Null(_List[1].DisplayIcon);
         }
 
         [Fact]
@@ -118,6 +117,7 @@ namespace BatchUninstaller.Business.Tests
 
             Exception _Exception = Assert.Throws<Exception>(() => _BusinessLayer.Uninstall(new List<InstalledProgramInfo> { new InstalledProgramInfo(UninstallMode.ProductID, UninstallUserInteractionMode.None, Guid.NewGuid(), "None", null, null, null, DateTime.MinValue, null, null) }));
             Assert.Equal("Unsupported uninstall user interaction mode", _Exception.Message);
+            Assert.False(_BusinessLayer.UninstallProcessBussy);
         }
 
         [Fact]
